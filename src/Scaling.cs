@@ -11,10 +11,14 @@ namespace Calvezo.ResizePlayer;
 internal enum Part
 {
 	Legs,
-	Body,
+	Hips,
+	Belly,
+	Chest,
+	Neck,
 	Head,
 	Arms,
 	Hands,
+	Feet,
 	Overall,
 }
 
