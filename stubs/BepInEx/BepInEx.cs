@@ -19,20 +19,17 @@ namespace BepInEx
 		{
 			this.GUID = GUID;
 			this.Name = Name;
-			this.Version = Version;
 		}
 
 		public string GUID { get; }
 		public string Name { get; }
-		public string Version { get; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public class BepInDependency : Attribute
 	{
-		public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-		public string DependencyGUID { get; }
+		// The stand-in loads no other plug-in, so the dependency is not checked.
+		public BepInDependency(string DependencyGUID) { }
 	}
 
 	/// <summary>A plug-in: its log is named after it, its config file is BepInEx/config/GUID.cfg under the working directory.</summary>

@@ -111,8 +111,6 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-		public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
-		public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
 		internal void Awaken()
 		{
