@@ -5,8 +5,6 @@ namespace Calvezo.ResizePlayer.Tests;
 
 public class BodyTests
 {
-	private static readonly Vector3 s_forward = new Vector3(0f, 0f, 1f);
-
 	private static Player RemoteGiant()
 	{
 		var zdo = new ZDO(2);
@@ -14,22 +12,12 @@ public class BodyTests
 		return Host.Spawn(zdo);
 	}
 
-	private static GameObject Target(Vector3 position, Transform parent = null)
-	{
-		var target = Host.Made(new GameObject("target"));
-		target.AddComponent<CapsuleCollider>();
-		target.transform.SetParent(parent);
-		target.transform.position = position;
-		return target;
-	}
-
 	[Fact]
 	public void BodySize_RadiusHeightAndGroundContactFollowEachPlayersSize()
 	{
 		var player = Host.Local((Part.Overall, 2f));
 		var remote = RemoteGiant();
-		var boar = Host.Made(new GameObject("Boar"));
-		boar.AddComponent<CapsuleCollider>();
+		var boar = Host.Capsule(Vector3.zero);
 		boar.transform.localScale = Vector3.one * 2f;
 		Host.Frames();
 		Assert.Equal((0.8f, 3.7f), (player.GetRadius(), player.GetHeight()));
@@ -52,23 +40,23 @@ public class BodyTests
 		Host.Frames();
 		var eye = player.m_eye.position;
 		camera.transform.position = eye + new Vector3(1f, 0f, -8f);
-		var target = Target(camera.transform.position + (s_forward * 30f));
+		var target = Host.Capsule(camera.transform.position + (Host.Forward * 30f));
 		var attack = new Attack { m_character = player };
 		attack.GetProjectileSpawnPoint(out var spawn, out var aim);
-		Assert.Equal(eye + s_forward, spawn);
-		Assert.Equal((target.transform.position - (s_forward * 0.5f) - spawn).normalized, aim);
+		Assert.Equal(eye + Host.Forward, spawn);
+		Assert.Equal((target.transform.position - (Host.Forward * 0.5f) - spawn).normalized, aim);
 
 		Object.Destroy(target);
 		attack.GetProjectileSpawnPoint(out spawn, out aim);
-		Assert.Equal((camera.transform.position + (s_forward * 1009f) - spawn).normalized, aim);
+		Assert.Equal((camera.transform.position + (Host.Forward * 1009f) - spawn).normalized, aim);
 
 		attack.m_useCharacterFacing = true;
 		attack.GetProjectileSpawnPoint(out _, out aim);
-		Assert.Equal(s_forward, aim);
+		Assert.Equal(Host.Forward, aim);
 
 		var remote = RemoteGiant();
 		new Attack { m_character = remote }.GetProjectileSpawnPoint(out spawn, out aim);
-		Assert.Equal((remote.m_eye.position + (s_forward * 0.5f), s_forward), (spawn, aim));
+		Assert.Equal((remote.m_eye.position + (Host.Forward * 0.5f), Host.Forward), (spawn, aim));
 	}
 
 	[Fact]
@@ -78,15 +66,15 @@ public class BodyTests
 		var camera = Host.Add<GameCamera>();
 		Host.Frames();
 		camera.transform.position = player.m_eye.position + new Vector3(1f, 0f, -8f);
-		Target(camera.transform.position + (s_forward * 12f), player.transform);
-		var near = Target(camera.transform.position + (s_forward * 10f));
+		Host.Capsule(camera.transform.position + (Host.Forward * 12f), player.transform);
+		var near = Host.Capsule(camera.transform.position + (Host.Forward * 10f));
 		var attack = new Attack { m_character = player };
 		attack.GetProjectileSpawnPoint(out var spawn, out var aim);
-		Assert.Equal((camera.transform.position + (s_forward * 11f) - spawn).normalized, aim);
+		Assert.Equal((camera.transform.position + (Host.Forward * 11f) - spawn).normalized, aim);
 
 		Object.Destroy(near);
-		var far = Target(camera.transform.position + (s_forward * 20f));
+		var far = Host.Capsule(camera.transform.position + (Host.Forward * 20f));
 		attack.GetProjectileSpawnPoint(out spawn, out aim);
-		Assert.Equal((far.transform.position - (s_forward * 0.5f) - spawn).normalized, aim);
+		Assert.Equal((far.transform.position - (Host.Forward * 0.5f) - spawn).normalized, aim);
 	}
 }

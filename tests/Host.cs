@@ -12,6 +12,7 @@ namespace Calvezo.ResizePlayer.Tests;
 
 static class Host
 {
+	public static readonly Vector3 Forward = new Vector3(0f, 0f, 1f);
 	public static readonly List<string> Logged = new List<string>();
 	private static readonly List<GameObject> s_made = new List<GameObject>();
 
@@ -45,6 +46,16 @@ static class Host
 	public static GameObject Made(GameObject go)
 	{
 		s_made.Add(go);
+		return go;
+	}
+
+	/// <summary>A capsule collider at a world position, the camera's ray target.</summary>
+	public static GameObject Capsule(Vector3 position, Transform parent = null)
+	{
+		var go = Made(new GameObject("capsule"));
+		go.AddComponent<CapsuleCollider>();
+		go.transform.SetParent(parent);
+		go.transform.position = position;
 		return go;
 	}
 

@@ -5,16 +5,6 @@ namespace Calvezo.ResizePlayer.Tests;
 
 public class ReachCameraTests
 {
-	private static readonly Vector3 s_forward = new Vector3(0f, 0f, 1f);
-
-	private static GameObject Piece(Vector3 position)
-	{
-		var piece = Host.Made(new GameObject("piece"));
-		piece.AddComponent<CapsuleCollider>();
-		piece.transform.position = position;
-		return piece;
-	}
-
 	[Fact]
 	public void ReachAndWater_FollowTheOverallSize()
 	{
@@ -24,8 +14,8 @@ public class ReachCameraTests
 		Assert.Equal((15f, 24f, 4.5f), (player.m_maxInteractDistance, player.m_maxPlaceDistance, player.m_swimDepth));
 
 		var eye = player.m_eye.position;
-		camera.transform.position = eye - (s_forward * 60f);
-		var piece = Piece(eye + (s_forward * 10f));
+		camera.transform.position = eye - (Host.Forward * 60f);
+		var piece = Host.Capsule(eye + (Host.Forward * 10f));
 		player.FindHoverObject(out var hover);
 		player.UpdateWearNTearHover();
 		Assert.Same(piece, hover);
@@ -49,8 +39,8 @@ public class ReachCameraTests
 		ResizePlayerPlugin.Sizes[Part.Overall].Value = 1f;
 		Host.Frames();
 		eye = player.m_eye.position;
-		camera.transform.position = eye - (s_forward * 60f);
-		Piece(eye + (s_forward * 3f));
+		camera.transform.position = eye - (Host.Forward * 60f);
+		Host.Capsule(eye + (Host.Forward * 3f));
 		player.FindHoverObject(out hover);
 		Assert.Null(hover);
 	}
@@ -64,17 +54,17 @@ public class ReachCameraTests
 		Host.Frames();
 		Assert.Equal((10f, 2f, 12f, 12f, 20f), (camera.m_distance, camera.m_minDistance, camera.m_maxDistance, camera.m_maxDistanceBoat, camera.m_zoomSens));
 		Assert.Equal((0.1f, 0.5f), (camera.m_nearClipPlaneMin, camera.m_nearClipPlaneMax));
-		Assert.Equal(player.m_eye.position - (s_forward * 10f), camera.transform.position);
+		Assert.Equal(player.m_eye.position - (Host.Forward * 10f), camera.transform.position);
 
 		ResizePlayerPlugin.Sizes[Part.Overall].Value = 0.5f;
 		Host.Frames();
 		Assert.Equal((2.5f, 0.5f, 3f), (camera.m_distance, camera.m_minDistance, camera.m_maxDistance));
 		Assert.Equal((0.05f, 0.25f), (camera.m_nearClipPlaneMin, camera.m_nearClipPlaneMax));
 
-		camera.transform.position = player.m_eye.position - (s_forward * 1.5f);
+		camera.transform.position = player.m_eye.position - (Host.Forward * 1.5f);
 		player.FixedUpdate();
 		Assert.True(player.m_visual.activeSelf);
-		camera.transform.position = player.m_eye.position - (s_forward * 0.9f);
+		camera.transform.position = player.m_eye.position - (Host.Forward * 0.9f);
 		player.FixedUpdate();
 		Assert.False(player.m_visual.activeSelf);
 	}
