@@ -488,8 +488,9 @@ namespace Calvezo.ResizePlayer
         /// <param name="animator">The players bones.</param>
         private void CacheFootIk(Animator animator)
         {
-            // Skipping while applied keeps already scaled values from becoming the originals.
-            if (_animEvent != null || _applied)
+            // A destroyed component reads as null, so a rebuilt animator's new one is cached even
+            // while applied; only the cached one is ever scaled, so its values are the originals.
+            if (_animEvent != null)
             {
                 return;
             }

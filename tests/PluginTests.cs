@@ -38,6 +38,14 @@ public class PluginTests
 		Assert.Equal(0.1f * 6f, animEvent.m_footOffset, 4);
 		Assert.Equal(0.2f * 6f, animEvent.m_feets[1].m_footStepHeight, 4);
 
+		// The game rebuilds the animator while resized: the new anim event's foot IK is scaled too.
+		UnityEngine.Object.Destroy(animEvent);
+		UnityEngine.Object.Destroy(player.m_animator);
+		player.m_animator = player.m_visual.AddComponent<Animator>();
+		animEvent = player.m_visual.AddComponent<CharacterAnimEvent>();
+		Host.Frames();
+		Assert.Equal(0.1f * 6f, animEvent.m_footOffset, 4);
+
 		ResizePlayerPlugin.Sizes[Part.Overall].Value = 12f;
 		Host.Frames();
 		Assert.Equal(10f, player.transform.localScale.x);
