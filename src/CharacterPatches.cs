@@ -1,7 +1,5 @@
-using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Calvezo.ResizePlayer;
 

@@ -14,7 +14,7 @@ static class AttachedItemScaling
 	/// <summary>
 	/// Factors a freshly attached item's root by its joint's local part factor, once.
 	/// </summary>
-	internal static void ScaleToJoint(VisEquipment equipment, UnityEngine.Transform item)
+	internal static void ScaleToJoint(VisEquipment equipment, Transform item)
 	{
 		var scaler = equipment.GetComponentInParent<PlayerScaler>();
 		if (scaler == null || item.parent == null)
@@ -22,14 +22,14 @@ static class AttachedItemScaling
 		// The multiply is relative to the current scale, so it must run once per attach; a factor
 		// within 0.0001 of 1 leaves it alone.
 		var factor = scaler.ScaleFactorAt(item.parent);
-		if (UnityEngine.Mathf.Abs(factor - 1f) > 0.0001f)
+		if (Mathf.Abs(factor - 1f) > 0.0001f)
 			item.localScale *= factor;
 	}
 
 	/// <summary>
 	/// Hands an attached item's effects to the scaler, named after its prefab when there is one.
 	/// </summary>
-	internal static void TrackEffects(VisEquipment equipment, UnityEngine.Transform item, UnityEngine.Transform joint, int itemHash)
+	internal static void TrackEffects(VisEquipment equipment, Transform item, Transform joint, int itemHash)
 	{
 		var scaler = equipment.GetComponentInParent<PlayerScaler>();
 		if (scaler != null && joint != null)
@@ -160,7 +160,7 @@ static class Player_CameraRay_Patch
 	internal static float RayLength()
 	{
 		// Never shorter than vanilla: overall 3 gives 150 m, overall 0.5 keeps 50 m.
-		return VanillaRayLength * UnityEngine.Mathf.Max(1f, PlayerScaler.LocalOverall);
+		return VanillaRayLength * Mathf.Max(1f, PlayerScaler.LocalOverall);
 	}
 
 	static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
@@ -199,7 +199,7 @@ static class Player_HideNearCamera_Patch
 
 	static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 	{
-		var s_distance = AccessTools.Method(typeof(UnityEngine.Vector3), nameof(UnityEngine.Vector3.Distance));
+		var s_distance = AccessTools.Method(typeof(Vector3), nameof(Vector3.Distance));
 		var s_hideDistance = AccessTools.Method(typeof(Player_HideNearCamera_Patch), nameof(HideDistance));
 
 		var replaced = 0;

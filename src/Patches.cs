@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace Calvezo.ResizePlayer;
 
@@ -77,7 +75,7 @@ static class VisEquipment_AttachItem_Patch
 [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.AttachArmor))]
 static class VisEquipment_AttachArmor_Patch
 {
-	static void Postfix(VisEquipment __instance, System.Collections.Generic.List<UnityEngine.GameObject> __result, int itemHash)
+	static void Postfix(VisEquipment __instance, List<UnityEngine.GameObject> __result, int itemHash)
 	{
 		if (__result == null || __instance.m_bodyModel == null)
 			return;
