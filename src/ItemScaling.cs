@@ -76,10 +76,10 @@ static class Character_GroundContact_Patch
 	// The local player's collider radius and centre read for ground contact are scaled by the overall factor.
 	static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 	{
-		var s_radius = AccessTools.PropertyGetter(typeof(CapsuleCollider), "radius");
-		var s_center = AccessTools.PropertyGetter(typeof(CapsuleCollider), "center");
-		var s_scaledRadius = AccessTools.Method(typeof(Character_GroundContact_Patch), nameof(Radius));
-		var s_scaledCenter = AccessTools.Method(typeof(Character_GroundContact_Patch), nameof(Center));
+		var radiusGetter = AccessTools.PropertyGetter(typeof(CapsuleCollider), "radius");
+		var centerGetter = AccessTools.PropertyGetter(typeof(CapsuleCollider), "center");
+		var scaledRadius = AccessTools.Method(typeof(Character_GroundContact_Patch), nameof(Radius));
+		var scaledCenter = AccessTools.Method(typeof(Character_GroundContact_Patch), nameof(Center));
 
 		var radii = 0;
 		var centers = 0;
@@ -87,16 +87,16 @@ static class Character_GroundContact_Patch
 		{
 			// The instance getter's collider is already on the stack, so a static call with one
 			// parameter takes its place without other changes.
-			if (instruction.Calls(s_radius))
+			if (instruction.Calls(radiusGetter))
 			{
 				instruction.opcode = OpCodes.Call;
-				instruction.operand = s_scaledRadius;
+				instruction.operand = scaledRadius;
 				radii++;
 			}
-			else if (instruction.Calls(s_center))
+			else if (instruction.Calls(centerGetter))
 			{
 				instruction.opcode = OpCodes.Call;
-				instruction.operand = s_scaledCenter;
+				instruction.operand = scaledCenter;
 				centers++;
 			}
 			yield return instruction;
@@ -165,7 +165,7 @@ static class Player_CameraRay_Patch
 
 	static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
 	{
-		var s_rayLength = AccessTools.Method(typeof(Player_CameraRay_Patch), nameof(RayLength));
+		var rayLength = AccessTools.Method(typeof(Player_CameraRay_Patch), nameof(RayLength));
 
 		var replaced = 0;
 		foreach (var instruction in instructions)
@@ -175,7 +175,7 @@ static class Player_CameraRay_Patch
 			if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float distance && distance == VanillaRayLength)
 			{
 				instruction.opcode = OpCodes.Call;
-				instruction.operand = s_rayLength;
+				instruction.operand = rayLength;
 				replaced++;
 			}
 			yield return instruction;
@@ -199,18 +199,18 @@ static class Player_HideNearCamera_Patch
 
 	static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 	{
-		var s_distance = AccessTools.Method(typeof(Vector3), nameof(Vector3.Distance));
-		var s_hideDistance = AccessTools.Method(typeof(Player_HideNearCamera_Patch), nameof(HideDistance));
+		var vectorDistance = AccessTools.Method(typeof(Vector3), nameof(Vector3.Distance));
+		var hideDistance = AccessTools.Method(typeof(Player_HideNearCamera_Patch), nameof(HideDistance));
 
 		var replaced = 0;
 		CodeInstruction previous = null;
 		foreach (var instruction in instructions)
 		{
 			// Only the constant that follows the camera distance test is the hide radius.
-			if (previous != null && previous.Calls(s_distance) && instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float distance && distance == VanillaHideDistance)
+			if (previous != null && previous.Calls(vectorDistance) && instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float distance && distance == VanillaHideDistance)
 			{
 				instruction.opcode = OpCodes.Call;
-				instruction.operand = s_hideDistance;
+				instruction.operand = hideDistance;
 				replaced++;
 			}
 			previous = instruction;
