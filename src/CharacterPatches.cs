@@ -108,8 +108,8 @@ static class Attack_GetProjectileSpawnPoint_Patch
 		// The ray point nearest the spawn point, clamped to the camera for a spawn point behind
 		// it.
 		var standOff = Mathf.Max(0f, Vector3.Dot(spawnPoint - origin, forward));
-		var grip = origin + (forward * standOff);
-		var sideOffset = Vector3.Distance(spawnPoint, grip);
+		var nearest = origin + (forward * standOff);
+		var sideOffset = Vector3.Distance(spawnPoint, nearest);
 
 		var hitBeyondSpawn = float.PositiveInfinity;
 		foreach (var hit in Physics.RaycastAll(origin, forward, standOff + BodyParts.AimRange, s_aimMask, QueryTriggerInteraction.Ignore))
@@ -120,7 +120,7 @@ static class Attack_GetProjectileSpawnPoint_Patch
 				continue;
 			hitBeyondSpawn = hit.distance - standOff;
 		}
-		return (grip + (forward * BodyParts.AimDistance(hitBeyondSpawn, sideOffset)) - spawnPoint).normalized;
+		return (nearest + (forward * BodyParts.AimDistance(hitBeyondSpawn, sideOffset)) - spawnPoint).normalized;
 	}
 }
 

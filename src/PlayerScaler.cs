@@ -45,10 +45,10 @@ namespace Calvezo.ResizePlayer
         /// <summary>The local player's current leg length relative to normal.</summary>
         internal static float LocalStride = 1f;
 
-        /// <summary>True while the local player is being resized, for other mods to check.</summary>
+        /// <summary>True while the local player is being resized, for the patches to check.</summary>
         internal static bool LocalResized;
 
-        /// <summary>The local player's animation sync, for other mods to use.</summary>
+        /// <summary>The local player's animation sync, for the patches to compare against.</summary>
         internal static ZSyncAnimation LocalZAnim;
 
         private readonly List<Bone> _bones = new List<Bone>();
@@ -121,7 +121,7 @@ namespace Calvezo.ResizePlayer
         private readonly bool[] _soleKnown = new bool[2];
         // One collected chain, reused across frames.
         private readonly List<(float vertical, float factor)> _chain = new List<(float vertical, float factor)>();
-        private readonly List<(float vertical, float factor)> _soles = new List<(float vertical, float factor)>();
+        private readonly List<(float solePos, float y)> _soles = new List<(float solePos, float y)>();
 
         private float _ikFactor = 1f;
 
@@ -718,7 +718,6 @@ namespace Calvezo.ResizePlayer
             float groundOffset = 0f;
             if (_armature != null)
             {
-                var now = _armature.parent;
                 _soles.Clear();
                 bool inWater = _player.m_animator != null && _player.m_animator.GetBool(s_inWater);
                 // While the animator reports inWater, the sole list stays empty and no foot
@@ -744,7 +743,7 @@ namespace Calvezo.ResizePlayer
                     // frames don't accumulate. InverseTransformVector also undoes the parent's
                     // scale: with the parent at scale 2, a lift of 0.1 along up becomes 0.05
                     // locally.
-                    _armature.localPosition = _armatureOriginal + now.InverseTransformVector(along * groundOffset);
+                    _armature.localPosition = _armatureOriginal + _armature.parent.InverseTransformVector(along * groundOffset);
                     _armatureMoved = Mathf.Abs(groundOffset) > 0.0001f;
                 }
             }
