@@ -22,7 +22,7 @@ static class AttachedItemScaling
 		// The multiply is relative to the current scale, so it must run once per attach; a factor
 		// within 0.0001 of 1 leaves it alone.
 		var factor = scaler.ScaleFactorAt(item.parent);
-		if (Mathf.Abs(factor - 1f) > 0.0001f)
+		if (Mathf.Abs(factor - 1f) > PartValues.Tolerance)
 			item.localScale *= factor;
 	}
 

@@ -328,7 +328,7 @@ namespace Calvezo.ResizePlayer
             {
                 // Only parts that moved by more than 0.0001 are written. On the first publish,
                 // every part is written.
-                if (_lastPublished == null || Mathf.Abs(_lastPublished[part] - values[part]) > 0.0001f)
+                if (_lastPublished == null || Mathf.Abs(_lastPublished[part] - values[part]) > PartValues.Tolerance)
                 {
                     // Indexing by (int)part relies on BodyParts.All listing every Part at the
                     // index equal to its value, since s_zdoHashes was built in that order.
@@ -532,7 +532,7 @@ namespace Calvezo.ResizePlayer
         private void ApplyFootIk(float factor)
         {
             // Nothing to do when the factor hasn't changed.
-            if (_animEvent == null || Mathf.Abs(factor - _ikFactor) < 0.0001f)
+            if (_animEvent == null || Mathf.Abs(factor - _ikFactor) < PartValues.Tolerance)
             {
                 return;
             }

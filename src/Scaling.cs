@@ -276,7 +276,7 @@ internal sealed class PartValues
 		return v;
 	}
 
-	private const float Tolerance = 0.0001f;
+	public const float Tolerance = 0.0001f;
 
 	public bool ApproximatelyEquals(PartValues other)
 	{
@@ -373,7 +373,7 @@ internal sealed class ItemEffects
 	{
 		// _applied starts at 1 to match the captured prefab values, so a size within 0.0001 of the
 		// last one skips the walk.
-		if (Mathf.Abs(itemSize - _applied) < 0.0001f)
+		if (Mathf.Abs(itemSize - _applied) < PartValues.Tolerance)
 			return;
 		foreach (var n in _nodes)
 		{
