@@ -484,7 +484,7 @@ namespace Calvezo.ResizePlayer
         /// <summary>
         /// Caches the animator's <see cref="CharacterAnimEvent"/> and its original foot IK distances.
         /// </summary>
-        /// <param name="animator">The players bones.</param>
+        /// <param name="animator">The player's animator.</param>
         private void CacheFootIk(Animator animator)
         {
             // A destroyed component reads as null, so a rebuilt animator's new one is cached even
